@@ -339,7 +339,7 @@ namespace CaldaRa
 		/// </summary>
 		/// <param name="tUintBuffer">The unit to be converted.</param>
 		/// <returns>A converted integer.</returns>
-		public byte[] ConvertToRational(uint[] tUintBuffer)
+		public byte[] ConvertToRational(params uint[] tUintBuffer)
 		{
 			byte[] tByteBuffer = new byte[tUintBuffer.Length * 4];
 

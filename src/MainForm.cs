@@ -888,7 +888,7 @@ namespace CaldaRa
 						tExif.ClearIfd(IfdType.GPS_IFD);
 
 						// link the GPS IFD from the primary IFD
-						tExif.AddTag(IfdType.PRIMARY_IFD, TagId.GPSIFDPointer, TagType.LONG, new byte[4]);
+						tExif.AddTag(IfdType.IFD0, TagId.GPSIFD, TagType.LONG, new byte[4]);
 
 						// Must add this element when storing to latitude.
 						tExif.AddTag(IfdType.GPS_IFD, TagId.GPSVersionID, TagType.BYTE, new byte[] {2, 2, 0, 0});

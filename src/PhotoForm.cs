@@ -204,7 +204,7 @@ namespace CaldaRa {
 
 			if (m_dLatitude != 0 && m_dLongitude != 0) {
 				tExif.ClearIfd(IfdType.GPS_IFD);
-				tExif.AddTag(IfdType.IFD0, TagId.GPSInfoIFDPointer, TagType.LONG,
+				tExif.AddTag(IfdType.IFD0, TagId.GPSIFD, TagType.LONG,
 					new byte[0x4]);
 				tExif.AddTag(IfdType.GPS_IFD, TagId.GPSVersionID, 
 					TagType.BYTE, new byte[0x4]{0x02, 0x02, 0x00, 0x00});
@@ -236,7 +236,7 @@ namespace CaldaRa {
 				tExif.AddTag(IfdType.IFD0, 
 					TagId.ImageDescription, TagType.ASCII, 
 					tExif.ConvertToAscii(m_tCaption));
-				tExif.AddTag(IfdType.IFD0, TagId.ExifIFDPointer, 
+				tExif.AddTag(IfdType.IFD0, TagId.ExifIFD, 
 					TagType.LONG, new byte[0x4]);
 				tExif.AddTag(IfdType.EXIF_IFD, 
 					TagId.UserComment, TagType.UNDEFINED, 
@@ -515,8 +515,8 @@ namespace CaldaRa {
 					GpsStatusBar.Height;
 				m_tOffscreenBitmap = new Bitmap(Width, tHeight);
 				Graphics tGraphics = Graphics.FromImage(m_tOffscreenBitmap);
-				IntPtr hDc = tGraphics.GetHdc();
 				tGraphics.FillRectangle(m_tBackgroundBrush, 0, 0, Width, Height);
+				IntPtr hDc = tGraphics.GetHdc();
 				int nDestinationLeft;
 				int nDestinationTop;
 				int nDestinationRight;

@@ -1,0 +1,89 @@
+// Stand-in for Microsoft.WindowsMobile.Forms (Windows Mobile 5/6).
+// CameraCaptureDialog stands in for the device's camera: ShowDialog writes a new blank JPEG of the
+// requested Resolution into the user's pictures folder and returns OK with its FileName.
+// SelectPictureDialog is a working replacement that hands on to the desktop's OpenFileDialog.
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Windows.Forms;
+
+namespace Microsoft.WindowsMobile.Forms
+{
+	public enum CameraCaptureMode
+	{
+		Still = 0,
+		VideoOnly = 1,
+		VideoWithAudio = 2
+	}
+
+	public enum CameraCaptureStillQuality
+	{
+		Default = 0,
+		Low = 1,
+		Normal = 2,
+		High = 3
+	}
+
+	public class CameraCaptureDialog
+	{
+		public Control Owner { get; set; }
+
+		public CameraCaptureMode Mode { get; set; }
+
+		public CameraCaptureStillQuality StillQuality { get; set; }
+
+		public Size Resolution { get; set; }
+
+		public string FileName { get; private set; } = "";
+
+		public DialogResult ShowDialog()
+		{
+			string tFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+			if (tFolder == "")
+				tFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Pictures");
+			Directory.CreateDirectory(tFolder);
+
+			string tFileName;
+			int iCount = 0;
+			do
+			{
+				tFileName = Path.Combine(tFolder, DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + iCount++ + ".jpg");
+			}
+			while (File.Exists(tFileName));
+
+			Size tSize = Resolution.IsEmpty ? new Size(1280, 960) : Resolution;
+			using (Bitmap tBitmap = new Bitmap(tSize.Width, tSize.Height))
+			{
+				using (Graphics tGraphics = Graphics.FromImage(tBitmap))
+					tGraphics.Clear(Color.White);
+				tBitmap.Save(tFileName, ImageFormat.Jpeg);
+			}
+
+			FileName = tFileName;
+			return DialogResult.OK;
+		}
+	}
+
+	public class SelectPictureDialog
+	{
+		public string InitialDirectory { get; set; } = "";
+
+		public string FileName { get; private set; } = "";
+
+		public DialogResult ShowDialog()
+		{
+			using (OpenFileDialog tDialog = new OpenFileDialog())
+			{
+				tDialog.Filter = "JPEG (*.jpg;*.jpeg)|*.jpg;*.jpeg;*.JPG;*.JPEG";
+				if (InitialDirectory != "")
+					tDialog.InitialDirectory = InitialDirectory;
+
+				DialogResult tDialogResult = tDialog.ShowDialog();
+				if (tDialogResult == DialogResult.OK)
+					FileName = tDialog.FileName;
+				return tDialogResult;
+			}
+		}
+	}
+}
