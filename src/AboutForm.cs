@@ -152,9 +152,10 @@ namespace CaldaRa
         private void MellazoLinkLabel_Click(object sender, System.EventArgs e)
         {
             // Starting a process with a URL as the file name hands it to the shell, which opens it
-            // in the registered browser.
+            // in the registered browser; on Unix xdg-open does that.
             System.Diagnostics.Process mellazo = new System.Diagnostics.Process();
             mellazo.StartInfo.FileName = "http://www.vendor.example";
+            if (Environment.OSVersion.Platform == PlatformID.Unix) { mellazo.StartInfo.Arguments = mellazo.StartInfo.FileName; mellazo.StartInfo.FileName = "xdg-open"; }
             mellazo.Start();
         }
     }

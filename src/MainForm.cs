@@ -57,6 +57,7 @@ namespace CaldaRa
 		private string m_tPassword = "";
 		private string m_tPhotoStoragePath = "";
 		private string m_tLanguage = "";
+		private string m_tUploadUrl = "https://www.photo-upload.example/photo_upload_client.php";
 		private GpsDeviceState m_tDeviceState = null;
 		private GpsPosition m_tPosition = null;
 		private System.EventHandler m_tEventHandler = null;
@@ -472,6 +473,8 @@ namespace CaldaRa
 				m_tLanguage = (string)Registry.GetValue(m_tRegistryKeyName, "Language", "");
 				if(m_tLanguage == null)
 					m_tLanguage = "";
+
+				m_tUploadUrl = (string)Registry.GetValue(m_tRegistryKeyName, "UploadUrl", m_tUploadUrl);
 			}
 			catch
 			{
@@ -925,6 +928,7 @@ namespace CaldaRa
 					// set information for storing the image
 					tPhotoForm.m_tUserName = m_tUserName;
 					tPhotoForm.m_tPassword = m_tPassword;
+					tPhotoForm.m_tUploadUrl = m_tUploadUrl;
 					tPhotoForm.m_iPrivacy = m_iPhotoPrivacy;
 					tPhotoForm.m_tFileName = tCameraCaptureDialog.FileName;
 					tPhotoForm.m_bPromptBillableEvents = m_bPromptBillableEvents;
@@ -965,6 +969,7 @@ namespace CaldaRa
 					// set information for storing the image
 					tPhotoForm.m_tUserName = m_tUserName;
 					tPhotoForm.m_tPassword = m_tPassword;
+					tPhotoForm.m_tUploadUrl = m_tUploadUrl;
 					tPhotoForm.m_iPrivacy = m_iPhotoPrivacy;
 					tPhotoForm.m_tFileName = tSelectPictureDialog.FileName;
 					tPhotoForm.m_bPromptBillableEvents = m_bPromptBillableEvents;
@@ -1030,6 +1035,7 @@ namespace CaldaRa
 				// show all mellazo for a lat / lon
 				Process tProcess = new Process();
 				tProcess.StartInfo.FileName = "http://www.mellazo.example/pda/photo_list.php?latitude=" + dCurrentLatitude.ToString(tCultureInfo) + "&longitude=" + dCurrentLongitude.ToString(tCultureInfo);
+				if (Environment.OSVersion.Platform == PlatformID.Unix) { tProcess.StartInfo.Arguments = tProcess.StartInfo.FileName; tProcess.StartInfo.FileName = "xdg-open"; }
 				tProcess.Start();
 			}
 			catch (Exception e)
@@ -1054,6 +1060,7 @@ namespace CaldaRa
 
 				Process tProcess = new Process();
 				tProcess.StartInfo.FileName = "https://www.mellazo.example/pda/photo_list.php?user=" + m_tUserName + "&password=" + m_tPassword;
+				if (Environment.OSVersion.Platform == PlatformID.Unix) { tProcess.StartInfo.Arguments = tProcess.StartInfo.FileName; tProcess.StartInfo.FileName = "xdg-open"; }
 				tProcess.Start();
 			}
 			catch (Exception e)
@@ -1068,6 +1075,7 @@ namespace CaldaRa
 			{
 				Process tProcess = new Process();
 				tProcess.StartInfo.FileName = "http://www.mellazo.example";
+				if (Environment.OSVersion.Platform == PlatformID.Unix) { tProcess.StartInfo.Arguments = tProcess.StartInfo.FileName; tProcess.StartInfo.FileName = "xdg-open"; }
 				tProcess.Start();
 			}
 			catch (Exception e)

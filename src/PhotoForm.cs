@@ -42,6 +42,7 @@ namespace CaldaRa {
 		public double m_dBytesTransferred;
 		public string m_tUserName = "";
 		public string m_tPassword = "";
+		public string m_tUploadUrl = "";
 		public string m_tFileName = "";
 		public string m_tCaption = "";
 		public string m_tPhotoStoragePath = "";
@@ -414,6 +415,7 @@ namespace CaldaRa {
 			UploadForm tForm = new UploadForm();
 			tForm.m_tUserName = m_tUserName;
 			tForm.m_tPassword = m_tPassword;
+			tForm.m_tUploadUrl = m_tUploadUrl;
 			tForm.m_tFileName = m_tFileName;
 			tForm.m_iPrivacy = m_iPrivacy;
 			tForm.m_dLatitude = m_dLatitude;

@@ -96,6 +96,7 @@ namespace CaldaRa
 
         public string m_tUserName = "";
         public string m_tPassword = "";
+        public string m_tUploadUrl = "";
         public string m_tFileName = "";
         public string m_tCaption = "";
         private string m_tHashString = "";
@@ -160,7 +161,7 @@ namespace CaldaRa
             //
             // First GET request to check if user and password are ok
             //
-            string tURLString = "https://www.photo-upload.example/photo_upload_client.php?user=" + Uri.EscapeDataString(m_tUserName) +
+            string tURLString = m_tUploadUrl + "?user=" + Uri.EscapeDataString(m_tUserName) +
                 "&password=" + Uri.EscapeDataString(m_tPassword) +
                 "&privacy=" + m_iPrivacy +
                 "&hash=" + m_tHashString +
