@@ -324,7 +324,7 @@ namespace CaldaRa {
 			}
 			m_dLatitude = 0;
 			m_dLongitude = 0;
-			m_tCaption = Path.GetFileName(tFileName);
+			m_tCaption = "";
 			try {
 				ReadExifInfo(tFileName);
 			}
@@ -351,6 +351,9 @@ namespace CaldaRa {
 				// An empty catch block is used here to ignore "file not found"
 				// exceptions.
 			catch {
+			}
+			if (m_tCaption.Length == 0) {
+				m_tCaption = Path.GetFileName(tFileName);
 			}
 			if (m_tCaption != "") {
 				PhotoCaptionLabel.Text = m_tCaption;

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -188,6 +191,229 @@ namespace CaldaRa.Tests
 			Assert.Equal("11° 34' 31.440'' E", tMainForm.FormattedLongitude(11.5754));
 			Assert.Equal("0° 15' 00.000'' W", tMainForm.FormattedLongitude(-0.25));
 			tMainForm.Dispose();
+		}
+		internal static string Hash(string tPassword)
+		{
+			System.Security.Cryptography.MD5 tMd5 = System.Security.Cryptography.MD5.Create();
+			string tHash = BitConverter.ToString(tMd5.ComputeHash(System.Text.Encoding.ASCII.GetBytes(tPassword))).Replace("-", "").ToLower();
+			return BitConverter.ToString(tMd5.ComputeHash(System.Text.Encoding.ASCII.GetBytes(tHash))).Replace("-", "").ToLower();
+		}
+
+		private static Action<Form> Account(string tUserName, string tPassword, string tButton, List<string> tShown)
+		{
+			return tForm =>
+			{
+				tShown.Add(Ui.Text(tForm, "UserNameTextBox"));
+				if (tUserName != null)
+					Ui.Get<TextBox>(tForm, "UserNameTextBox").Text = tUserName;
+				if (tPassword != null)
+					Ui.Get<TextBox>(tForm, "PasswordTextBox").Text = tPassword;
+				Ui.Click(tForm, tButton);
+			};
+		}
+
+		[Fact]
+		public void AccountKeepsTheNameAndThePasswordHash()
+		{
+			Ui.Run(() =>
+			{
+				Ui.ClearSettings();
+				List<string> tShown = new List<string>();
+				MainForm tMainForm = Ui.StartMain();
+				Ui.Answer(Account("alice", "secret", "OkMenuItem", tShown));
+				Ui.Click(tMainForm, "MellazoAccountMenuItem");
+				Ui.Click(tMainForm, "ExitMenuItem");
+				Assert.Equal("alice", Registry.GetValue(m_tKey, "UserName", null));
+				Assert.Equal(Hash("secret"), Registry.GetValue(m_tKey, "Password", null));
+
+				// OK without touching the password keeps the hash; Cancel keeps the old values
+				tMainForm = Ui.StartMain();
+				Ui.Answer(Account("bob", null, "OkMenuItem", tShown), Account("carol", "other", "CancelMenuItem", tShown));
+				Ui.Click(tMainForm, "MellazoAccountMenuItem");
+				Ui.Click(tMainForm, "MellazoAccountMenuItem");
+				Ui.Click(tMainForm, "ExitMenuItem");
+				Assert.Equal(new[] { "", "alice", "bob" }, tShown);
+				Assert.Equal("bob", Registry.GetValue(m_tKey, "UserName", null));
+				Assert.Equal(Hash("secret"), Registry.GetValue(m_tKey, "Password", null));
+			});
+		}
+
+		[Fact]
+		public void AboutShowsTheReceiverAndTransferAndOpensTheVendorsSite()
+		{
+			Ui.Run(() =>
+			{
+				Ui.ClearSettings();
+				MainForm tMainForm = Ui.StartMain();
+				string tReceiver = null, tTransferred = null;
+				Ui.Answer(tForm =>
+				{
+					tReceiver = Ui.Text(tForm, "GpsInfoLabel");
+					tTransferred = Ui.Text(tForm, "BytesTransferredLabel");
+					LinkLabel tLink = Ui.Get<LinkLabel>(tForm, "MellazoLinkLabel");
+					typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tLink, new object[] { EventArgs.Empty });
+					tForm.Close();
+				});
+				Ui.Click(tMainForm, "AboutMenuItem");
+				Assert.Equal("CaldaRa stand-in GPS receiver", tReceiver);
+				Assert.Equal("0 KiB", tTransferred);
+				Ui.WaitFor(() => Ui.Opened().Contains("http://www.vendor.example"));
+				tMainForm.Close();
+			});
+		}
+
+		[Fact]
+		public void TakeANewPhotoTagsItWithThePosition()
+		{
+			Ui.Run(() =>
+			{
+				Ui.ClearSettings();
+				Ui.SetFix("48.13712 -11.5754");
+				MainForm tMainForm = Ui.StartMain();
+				Ui.WaitFor(() => Ui.Text(tMainForm, "GpsStatusBar").StartsWith("GPS activated ("));
+				string tFileName = null, tLocation = null, tInfo = null;
+				Ui.Answer(tForm =>
+				{
+					tFileName = ((PhotoForm)tForm).m_tFileName;
+					tLocation = Ui.Text(tForm, "PhotoLocationLabel");
+					tInfo = Ui.Text(tForm, "PhotoInfoLabel");
+					tForm.Close();
+				});
+				Ui.Click(tMainForm, "TakeANewPhotoMenuItem");
+				Assert.Equal("48.13712, -11.57540", tLocation);
+				Assert.StartsWith("1280 x 960, ", tInfo);
+				Exif tExif = new Exif(tFileName);
+				Assert.Equal("48/1 8/1 13632/1000", tExif.GetTag(IfdType.GPS_IFD, TagId.GPSLatitude).ValueString);
+				Assert.Equal("N", tExif.GetTag(IfdType.GPS_IFD, TagId.GPSLatitudeRef).ValueString);
+				Assert.Equal("W", tExif.GetTag(IfdType.GPS_IFD, TagId.GPSLongitudeRef).ValueString);
+				File.Delete(tFileName);
+				tMainForm.Close();
+			});
+		}
+
+		[Fact]
+		public void TakeANewPhotoWithoutAFixAsksForTheLastPositionOrRefuses()
+		{
+			Ui.Run(() =>
+			{
+				Ui.ClearSettings();
+				Ui.SetFix(null);
+				MainForm tMainForm = Ui.StartMain();
+				Ui.Answer(Ui.Press("OK"));
+				Ui.Click(tMainForm, "TakeANewPhotoMenuItem");
+				Assert.Equal(new[] { "No GPS coordinates available" }, Ui.m_tMessages);
+				tMainForm.Close();
+
+				Registry.SetValue(m_tKey, "LastValidLatitude", "10.5");
+				Registry.SetValue(m_tKey, "LastValidLongitude", "20.25");
+				tMainForm = Ui.StartMain();
+				string tLocation = null;
+				Ui.Answer(Ui.Press("Cancel"), Ui.Press("OK"), tForm =>
+				{
+					tLocation = Ui.Text(tForm, "PhotoLocationLabel");
+					File.Delete(((PhotoForm)tForm).m_tFileName);
+					tForm.Close();
+				});
+				Ui.Click(tMainForm, "TakeANewPhotoMenuItem");
+				Ui.Click(tMainForm, "TakeANewPhotoMenuItem");
+				Assert.Equal("No current GPS position. Use the last known position? (10.50000, 20.25000)", Ui.m_tMessages[1]);
+				Assert.Equal("10.50000, 20.25000", tLocation);
+				tMainForm.Close();
+			});
+		}
+
+		[Fact]
+		public void SelectPhotoOpensInTheRememberedFolder()
+		{
+			Ui.Run(() =>
+			{
+				Ui.ClearSettings();
+				string tFolder = Path.Combine(Ui.m_tFolder, "select");
+				string tPhoto = Ui.MakeJpeg(Path.Combine(tFolder, "tower.jpg"), 320, 240, Color.Blue);
+				List<string> tOpenedIn = new List<string>();
+				List<string> tShown = new List<string>();
+				Action<Form> tPhotoScreen = tForm =>
+				{
+					tShown.Add(((PhotoForm)tForm).m_tFileName);
+					tForm.Close();
+				};
+				MainForm tMainForm = Ui.StartMain();
+				Ui.Answer(Ui.Pick(tPhoto, tOpenedIn), tPhotoScreen);
+				Ui.Click(tMainForm, "SelectPhotoMenuItem");
+				Ui.Click(tMainForm, "ExitMenuItem");
+				Assert.Equal(tFolder, Registry.GetValue(m_tKey, "PhotoStoragePath", null));
+
+				tMainForm = Ui.StartMain();
+				Ui.Answer(Ui.Pick(tPhoto, tOpenedIn), tPhotoScreen);
+				Ui.Click(tMainForm, "SelectPhotoMenuItem");
+				Assert.Equal(new[] { "", tFolder }, tOpenedIn);
+				Assert.Equal(new[] { tPhoto, tPhoto }, tShown);
+				tMainForm.Close();
+			});
+		}
+
+		[Fact]
+		public void ShowPhotosNearbyOpensTheListForThePosition()
+		{
+			Ui.Run(() =>
+			{
+				Ui.ClearSettings();
+				Ui.SetFix(null);
+				MainForm tMainForm = Ui.StartMain();
+				Ui.Answer(Ui.Press("OK"));
+				Ui.Click(tMainForm, "ShowPhotosNearbyMenuItem");
+				Assert.Equal(new[] { "No GPS coordinates available" }, Ui.m_tMessages);
+
+				Ui.SetFix("48.5 11.25");
+				Ui.WaitFor(() => Ui.Text(tMainForm, "GpsStatusBar").StartsWith("GPS activated ("));
+				Ui.Click(tMainForm, "ShowPhotosNearbyMenuItem");
+				Ui.WaitFor(() => Ui.Opened().Length == 1);
+
+				// without a fix the last position is used, after a question
+				Ui.SetFix(null);
+				Ui.WaitFor(() => Ui.Text(tMainForm, "GpsStatusBar") == "GPS activated, waiting for coordinates...");
+				Ui.Answer(Ui.Press("Cancel"), Ui.Press("OK"));
+				Ui.Click(tMainForm, "ShowPhotosNearbyMenuItem");
+				Ui.Click(tMainForm, "ShowPhotosNearbyMenuItem");
+				Ui.WaitFor(() => Ui.Opened().Length == 2);
+				Assert.Equal(new[] { "http://www.mellazo.example/pda/photo_list.php?latitude=48.5&longitude=11.25",
+					"http://www.mellazo.example/pda/photo_list.php?latitude=48.5&longitude=11.25" }, Ui.Opened());
+				tMainForm.Close();
+			});
+		}
+
+		[Fact]
+		public void VisitMyGalleryAsksForAnAccountThenOpensIt()
+		{
+			Ui.Run(() =>
+			{
+				Ui.ClearSettings();
+				List<string> tShown = new List<string>();
+				MainForm tMainForm = Ui.StartMain();
+				Ui.Answer(Ui.Press("OK"), Account("alice", "secret", "OkMenuItem", tShown));
+				Ui.Click(tMainForm, "VisitMyMellazoGalleryMenuItem");
+				Assert.Equal(new[] { "Your mellazo account is incomplete. Please enter your user name and password." }, Ui.m_tMessages);
+				Assert.Empty(Ui.Opened());
+
+				Ui.Click(tMainForm, "VisitMyMellazoGalleryMenuItem");
+				Ui.WaitFor(() => Ui.Opened().Length == 1);
+				Assert.Equal("https://www.mellazo.example/pda/photo_list.php?user=alice&password=" + Hash("secret"), Ui.Opened()[0]);
+				tMainForm.Close();
+			});
+		}
+
+		[Fact]
+		public void VisitWebsiteOpensTheSite()
+		{
+			Ui.Run(() =>
+			{
+				Ui.ClearSettings();
+				MainForm tMainForm = Ui.StartMain();
+				Ui.Click(tMainForm, "VisitMellazoWebsiteMenuItem");
+				Ui.WaitFor(() => Ui.Opened().Length == 1);
+				Assert.Equal("http://www.mellazo.example", Ui.Opened()[0]);
+				tMainForm.Close();
+			});
 		}
 	}
 }

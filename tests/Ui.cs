@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -111,6 +113,33 @@ namespace CaldaRa.Tests
 				}
 				throw new Exception("no button " + tButton + " on " + tForm.Text);
 			};
+		}
+
+		/// <summary>
+		/// A handler for the picture picker: notes the folder it opens in and picks the file.
+		/// </summary>
+		public static Action<Form> Pick(string tFileName, List<string> tOpenedIn)
+		{
+			return tForm =>
+			{
+				FileDialog tDialog = Get<FileDialog>(tForm, "owner");
+				tOpenedIn.Add(tDialog.InitialDirectory);
+				Get<ComboBox>(tDialog, "fileNameComboBox").Text = tFileName;
+				Get<Button>(tDialog, "openSaveButton").PerformClick();
+			};
+		}
+
+		/// <summary>Writes a JPEG of one colour.</summary>
+		public static string MakeJpeg(string tFileName, int iWidth, int iHeight, Color tColor)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(tFileName));
+			using (Bitmap tBitmap = new Bitmap(iWidth, iHeight))
+			{
+				using (Graphics tGraphics = Graphics.FromImage(tBitmap))
+					tGraphics.Clear(tColor);
+				tBitmap.Save(tFileName, ImageFormat.Jpeg);
+			}
+			return tFileName;
 		}
 
 		private static void AnswerModalForm(object sender, EventArgs e)
