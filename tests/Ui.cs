@@ -124,6 +124,9 @@ namespace CaldaRa.Tests
 			{
 				FileDialog tDialog = Get<FileDialog>(tForm, "owner");
 				tOpenedIn.Add(tDialog.InitialDirectory);
+				// Mono's file dialog deadlocks when it closes while its thread still makes thumbnails
+				DateTime tThumbnailsDone = DateTime.Now.AddSeconds(1);
+				WaitFor(() => DateTime.Now > tThumbnailsDone);
 				Get<ComboBox>(tDialog, "fileNameComboBox").Text = tFileName;
 				Get<Button>(tDialog, "openSaveButton").PerformClick();
 			};
