@@ -195,14 +195,15 @@ namespace CaldaRa
 			ManualResetEvent tStopEvent = (ManualResetEvent)tState;
 			do
 			{
-				GpsDeviceState tDeviceState = GetDeviceState();
-				GpsPosition tPosition = GetPosition(TimeSpan.Zero);
 				try
 				{
+					GpsDeviceState tDeviceState = GetDeviceState();
 					DeviceStateChangedEventHandler tDeviceStateChanged = DeviceStateChanged;
 					if (tDeviceState != null && tDeviceStateChanged != null && !tStopEvent.WaitOne(0))
 						tDeviceStateChanged(this, new DeviceStateChangedEventArgs(tDeviceState));
 
+					// read after the state's handlers ran, so that the event carries the newest fix
+					GpsPosition tPosition = GetPosition(TimeSpan.Zero);
 					LocationChangedEventHandler tLocationChanged = LocationChanged;
 					if (tPosition != null && tLocationChanged != null && !tStopEvent.WaitOne(0))
 						tLocationChanged(this, new LocationChangedEventArgs(tPosition));

@@ -54,7 +54,11 @@ class PhotoHandler(BaseHTTPRequestHandler):
 
     def do_POST(self):
         query = self.query()
-        body = self.rfile.read(int(self.headers.get("Content-Length", "0")))
+        length = int(self.headers.get("Content-Length", "0"))
+        body = self.rfile.read(length)
+        if len(body) < length:
+            self.answer("incomplete, not stored", query)
+            return
         if not self.account_ok(query):
             self.answer("error 1", query)
             return

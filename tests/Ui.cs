@@ -28,7 +28,10 @@ namespace CaldaRa.Tests
 
 		private static readonly Queue<Action<Form>> m_tHandlers = new Queue<Action<Form>>();
 		private static readonly List<Form> m_tAnswered = new List<Form>();
+		private static readonly List<Action<Form>> m_tUploadWindowHandlers = new List<Action<Form>>();
 		private static Exception m_tError;
+		[ThreadStatic]
+		private static Form m_tNudgeForm;
 
 		static Ui()
 		{
@@ -44,12 +47,14 @@ namespace CaldaRa.Tests
 			File.WriteAllText(Path.Combine(tBin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + m_tOpenedFile + "'\n");
 			Process.Start("chmod", "+x " + Path.Combine(tBin, "xdg-open")).WaitForExit();
 			Environment.SetEnvironmentVariable("PATH", tBin + ":" + Environment.GetEnvironmentVariable("PATH"));
+
 		}
 
 		/// <summary>Runs a test on a UI thread of its own; fails where it would hang.</summary>
 		public static void Run(Action tTest)
 		{
 			m_tHandlers.Clear();
+			m_tUploadWindowHandlers.Clear();
 			m_tAnswered.Clear();
 			m_tMessages.Clear();
 			m_tError = null;
@@ -75,13 +80,16 @@ namespace CaldaRa.Tests
 					tError = e;
 				}
 				tTimer.Dispose();
+				if (m_tNudgeForm != null)
+					m_tNudgeForm.Dispose();
+				m_tNudgeForm = null;
 				foreach (Form tForm in OpenForms())
 					tForm.Close();
 			});
 			tThread.IsBackground = true;
 			tThread.Start();
 			if (!tThread.Join(120000))
-				throw new TimeoutException("the test hung");
+				throw new TimeoutException("the test hung after the messages: " + string.Join(" / ", m_tMessages) + " " + m_tError);
 			if (m_tError != null)
 				ExceptionDispatchInfo.Capture(m_tError).Throw();
 			if (tError != null)
@@ -97,12 +105,23 @@ namespace CaldaRa.Tests
 				m_tHandlers.Enqueue(tHandler);
 		}
 
+		/// <summary>
+		/// A handler for the upload window. The upload window closes by itself, often before it is
+		/// answered, so it gets a handler only where the next one is made by this.
+		/// </summary>
+		public static Action<Form> OnUploadWindow(Action<Form> tHandler)
+		{
+			m_tUploadWindowHandlers.Add(tHandler);
+			return tHandler;
+		}
+
 		/// <summary>A handler that notes a message box's text and presses one of its buttons.</summary>
 		public static Action<Form> Press(string tButton)
 		{
 			return tForm =>
 			{
-				m_tMessages.Add((string)Get<object>(tForm, "msgbox_text"));
+				lock (m_tMessages)
+					m_tMessages.Add((string)Get<object>(tForm, "msgbox_text"));
 				foreach (Control tControl in tForm.Controls)
 				{
 					if (tControl is Button && tControl.Text.Replace("&", "") == tButton)
@@ -132,14 +151,22 @@ namespace CaldaRa.Tests
 			};
 		}
 
-		/// <summary>Writes a JPEG of one colour.</summary>
-		public static string MakeJpeg(string tFileName, int iWidth, int iHeight, Color tColor)
+		/// <summary>Writes a JPEG of one colour, or of noise, which makes a large file.</summary>
+		public static string MakeJpeg(string tFileName, int iWidth, int iHeight, Color tColor, bool bNoise = false)
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(tFileName));
 			using (Bitmap tBitmap = new Bitmap(iWidth, iHeight))
 			{
 				using (Graphics tGraphics = Graphics.FromImage(tBitmap))
 					tGraphics.Clear(tColor);
+				if (bNoise)
+				{
+					BitmapData tData = tBitmap.LockBits(new Rectangle(0, 0, iWidth, iHeight), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+					byte[] tNoise = new byte[tData.Stride * iHeight];
+					new Random(1).NextBytes(tNoise);
+					System.Runtime.InteropServices.Marshal.Copy(tNoise, 0, tData.Scan0, tNoise.Length);
+					tBitmap.UnlockBits(tData);
+				}
 				tBitmap.Save(tFileName, ImageFormat.Jpeg);
 			}
 			return tFileName;
@@ -149,9 +176,17 @@ namespace CaldaRa.Tests
 		{
 			foreach (Form tForm in OpenForms())
 			{
-				if (!tForm.Modal || !tForm.Visible || m_tAnswered.Contains(tForm))
+				if (!tForm.Modal || !tForm.Visible)
 					continue;
+				if (m_tAnswered.Contains(tForm))
+				{
+					if (tForm.InvokeRequired)
+						Nudge();
+					continue;
+				}
 				m_tAnswered.Add(tForm);
+				if (tForm is UploadForm && (m_tHandlers.Count == 0 || !m_tUploadWindowHandlers.Contains(m_tHandlers.Peek())))
+					continue;
 				Action<Form> tHandler = m_tHandlers.Count > 0 ? m_tHandlers.Dequeue() : null;
 				// the handler runs from the form's message loop, so that it may open modal forms too
 				tForm.BeginInvoke((MethodInvoker)delegate
@@ -170,6 +205,27 @@ namespace CaldaRa.Tests
 					}
 				});
 			}
+		}
+
+		/// <summary>
+		/// Mono wakes only one of the threads that wait in a message loop for an invoke from another
+		/// thread, and another thread's message box (the upload thread's) waits for X events alone:
+		/// this makes an X event while this thread waits elsewhere, so that the other thread takes it.
+		/// </summary>
+		private static void Nudge()
+		{
+			if (m_tNudgeForm == null)
+			{
+				m_tNudgeForm = new Form();
+				m_tNudgeForm.StartPosition = FormStartPosition.Manual;
+				m_tNudgeForm.ShowInTaskbar = false;
+				m_tNudgeForm.Bounds = new Rectangle(-50, -50, 10, 10);
+				m_tNudgeForm.Show();
+			}
+			m_tNudgeForm.Left = m_tNudgeForm.Left == -50 ? -51 : -50;
+			// setting a cursor flushes the X requests, so the move's event comes now
+			m_tNudgeForm.Cursor = m_tNudgeForm.Cursor == Cursors.Hand ? Cursors.Default : Cursors.Hand;
+			Thread.Sleep(100);
 		}
 
 		private static Form[] OpenForms()
