@@ -372,6 +372,7 @@ namespace CaldaRa.Tests
 				// without a fix the last position is used, after a question
 				Ui.SetFix(null);
 				Ui.WaitFor(() => Ui.Text(tMainForm, "GpsStatusBar") == "GPS activated, waiting for coordinates...");
+				Ui.Pump(1500);
 				Ui.Answer(Ui.Press("Cancel"), Ui.Press("OK"));
 				Ui.Click(tMainForm, "ShowPhotosNearbyMenuItem");
 				Ui.Click(tMainForm, "ShowPhotosNearbyMenuItem");

@@ -144,8 +144,7 @@ namespace CaldaRa.Tests
 				FileDialog tDialog = Get<FileDialog>(tForm, "owner");
 				tOpenedIn.Add(tDialog.InitialDirectory);
 				// Mono's file dialog deadlocks when it closes while its thread still makes thumbnails
-				DateTime tThumbnailsDone = DateTime.Now.AddSeconds(1);
-				WaitFor(() => DateTime.Now > tThumbnailsDone);
+				Pump(1000);
 				Get<ComboBox>(tDialog, "fileNameComboBox").Text = tFileName;
 				Get<Button>(tDialog, "openSaveButton").PerformClick();
 			};
@@ -246,6 +245,12 @@ namespace CaldaRa.Tests
 				Application.DoEvents();
 				Thread.Sleep(20);
 			}
+		}
+
+		public static void Pump(int iMilliseconds)
+		{
+			DateTime tEnd = DateTime.Now.AddMilliseconds(iMilliseconds);
+			WaitFor(() => DateTime.Now > tEnd);
 		}
 
 		public static T Get<T>(object tObject, string tName)
