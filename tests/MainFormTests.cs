@@ -316,7 +316,7 @@ namespace CaldaRa.Tests
 				});
 				Ui.Click(tMainForm, "TakeANewPhotoMenuItem");
 				Ui.Click(tMainForm, "TakeANewPhotoMenuItem");
-				Assert.Equal("No current GPS position. Use the last known position? (10.50000, 20.25000)", Ui.m_tMessages[1]);
+				Assert.Equal("Use the last known position? (10.50000, 20.25000)", Ui.m_tMessages[1]);
 				Assert.Equal("10.50000, 20.25000", tLocation);
 				tMainForm.Close();
 			});

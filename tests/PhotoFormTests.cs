@@ -145,7 +145,7 @@ namespace CaldaRa.Tests
 					Ui.Click(tPhotoForm, "ManualGeotaggingMenuItem");
 					Assert.Equal("-33.85600, 151.21500", Ui.Text(tPhotoForm, "PhotoLocationLabel"));
 				});
-				Assert.Equal("No current GPS position. Use the last known position? (-33.85600, 151.21500)", Ui.m_tMessages[1]);
+				Assert.Equal("Use the last known position? (-33.85600, 151.21500)", Ui.m_tMessages[1]);
 				OnPhotoScreen(tPhoto, tPhotoForm => Assert.Equal("-33.85600, 151.21500", Ui.Text(tPhotoForm, "PhotoLocationLabel")));
 			});
 		}
