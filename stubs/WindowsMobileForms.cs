@@ -76,8 +76,13 @@ namespace Microsoft.WindowsMobile.Forms
 			using (OpenFileDialog tDialog = new OpenFileDialog())
 			{
 				tDialog.Filter = "JPEG (*.jpg;*.jpeg)|*.jpg;*.jpeg;*.JPG;*.JPEG";
-				if (InitialDirectory != "")
-					tDialog.InitialDirectory = InitialDirectory;
+				// the device opens the pictures folder where no folder is given
+				string tFolder = InitialDirectory;
+				if (!Directory.Exists(tFolder))
+					tFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+				if (!Directory.Exists(tFolder))
+					tFolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+				tDialog.InitialDirectory = tFolder;
 
 				DialogResult tDialogResult = tDialog.ShowDialog();
 				if (tDialogResult == DialogResult.OK)

@@ -346,7 +346,8 @@ namespace CaldaRa.Tests
 				tMainForm = Ui.StartMain();
 				Ui.Answer(Ui.Pick(tPhoto, tOpenedIn), tPhotoScreen);
 				Ui.Click(tMainForm, "SelectPhotoMenuItem");
-				Assert.Equal(new[] { "", tFolder }, tOpenedIn);
+				Assert.NotEqual(tFolder, tOpenedIn[0]);
+				Assert.Equal(tFolder, tOpenedIn[1]);
 				Assert.Equal(new[] { tPhoto, tPhoto }, tShown);
 				tMainForm.Close();
 			});

@@ -35,6 +35,8 @@ namespace CaldaRa.Tests
 
 		static Ui()
 		{
+			foreach (string tOldFolder in Directory.GetDirectories(Path.GetTempPath(), "caldara-tests-*"))
+				Directory.Delete(tOldFolder, true);
 			m_tFolder = Path.Combine(Path.GetTempPath(), "caldara-tests-" + Process.GetCurrentProcess().Id);
 			Directory.CreateDirectory(m_tFolder);
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(m_tFolder, "registry"));
