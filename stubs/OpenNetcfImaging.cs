@@ -126,14 +126,9 @@ namespace OpenNETCF.Drawing.Imaging
 
 		public uint Draw(IntPtr hDc, RECT tDestination, RECT tSource)
 		{
-			Rectangle tSourceArea = tSource == null
-				? new Rectangle(0, 0, m_tBitmap.Width, m_tBitmap.Height)
-				: Rectangle.FromLTRB(tSource.left, tSource.top, tSource.right, tSource.bottom);
+			// the program draws the whole image (no source area)
 			using (Graphics tGraphics = Graphics.FromHdc(hDc))
-			{
-				tGraphics.DrawImage(m_tBitmap, Rectangle.FromLTRB(tDestination.left, tDestination.top, tDestination.right, tDestination.bottom),
-					tSourceArea, GraphicsUnit.Pixel);
-			}
+				tGraphics.DrawImage(m_tBitmap, Rectangle.FromLTRB(tDestination.left, tDestination.top, tDestination.right, tDestination.bottom));
 			return 0;
 		}
 	}

@@ -8,7 +8,6 @@ namespace Microsoft.WindowsCE.Forms
 {
 	public enum HardwareKeys
 	{
-		None = 0,
 		ApplicationKey6 = 0xC6
 	}
 

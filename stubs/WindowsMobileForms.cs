@@ -12,17 +12,12 @@ namespace Microsoft.WindowsMobile.Forms
 {
 	public enum CameraCaptureMode
 	{
-		Still = 0,
-		VideoOnly = 1,
-		VideoWithAudio = 2
+		Still = 0
 	}
 
 	public enum CameraCaptureStillQuality
 	{
-		Default = 0,
-		Low = 1,
-		Normal = 2,
-		High = 3
+		Default = 0
 	}
 
 	public class CameraCaptureDialog
@@ -40,8 +35,6 @@ namespace Microsoft.WindowsMobile.Forms
 		public DialogResult ShowDialog()
 		{
 			string tFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
-			if (tFolder == "")
-				tFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Pictures");
 			Directory.CreateDirectory(tFolder);
 
 			string tFileName;
@@ -52,8 +45,7 @@ namespace Microsoft.WindowsMobile.Forms
 			}
 			while (File.Exists(tFileName));
 
-			Size tSize = Resolution.IsEmpty ? new Size(1280, 960) : Resolution;
-			using (Bitmap tBitmap = new Bitmap(tSize.Width, tSize.Height))
+			using (Bitmap tBitmap = new Bitmap(Resolution.Width, Resolution.Height))
 			{
 				using (Graphics tGraphics = Graphics.FromImage(tBitmap))
 					tGraphics.Clear(Color.White);
