@@ -306,8 +306,9 @@ namespace CaldaRa {
 			m_iPhotoWidth = 0;
 			m_iPhotoHeight = 0;
 			m_iPhotoSize = 0;
+			FileStream tFile = null;
 			try {
-				FileStream tFile = new FileStream(m_tFileName, FileMode.Open);
+				tFile = new FileStream(m_tFileName, FileMode.Open);
 				IStream tStream = new OpenNETCF.Drawing.Imaging.StreamOnFile(tFile);
 				IImagingFactory tFactory = new OpenNETCF.Drawing.Imaging.ImagingFactoryClass();
 				IImage tImage;
@@ -320,6 +321,9 @@ namespace CaldaRa {
 				tFile.Close();
 			}
 			catch (Exception ex) {
+				if (tFile != null) {
+					tFile.Close();
+				}
 				MessageBox.Show(ex.Message);
 			}
 			m_dLatitude = 0;
@@ -332,7 +336,7 @@ namespace CaldaRa {
 				MessageBox.Show(ex.Message);
 			}
 			try {
-				FileStream tFile = new FileStream(m_tFileName + ".loc", 
+				tFile = new FileStream(m_tFileName + ".loc", 
 					FileMode.Open);
 				StreamReader tReader = new StreamReader(tFile);
 				double dLatitude = Double.Parse(tReader.ReadLine(), tCulture);
@@ -514,6 +518,9 @@ namespace CaldaRa {
 		}
 
 		private void PhotoForm_Paint(object sender, PaintEventArgs e) {
+			if (m_iPhotoWidth == 0) {
+				return;
+			}
 			if (m_tOffscreenBitmap == null) {
 				int tHeight = Height - PhotoCaptionLabel.Height - 
 					PhotoLocationLabel.Height - PhotoInfoLabel.Height - 

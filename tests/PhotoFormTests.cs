@@ -171,6 +171,31 @@ namespace CaldaRa.Tests
 		}
 
 		[Fact]
+		public void AFileThatIsNotAPhotoShowsTheMessageAndTheScreenStaysOpen()
+		{
+			Ui.Run(() =>
+			{
+				Ui.ClearSettings();
+				string tGood = Ui.MakeJpeg(Path.Combine(m_tFolder, "good.jpg"), 320, 200, Color.Yellow);
+				string tBroken = Path.Combine(m_tFolder, "broken.jpg");
+				File.WriteAllText(tBroken, "not a jpeg");
+				OnPhotoScreen(tGood, tPhotoForm =>
+				{
+					Ui.Answer(Ui.Pick(tBroken, new List<string>()), Ui.Press("OK"));
+					Ui.Click(tPhotoForm, "SelectPhotoMenuItem");
+					tPhotoForm.Refresh();
+					Assert.True(tPhotoForm.Visible);
+					Assert.Equal("broken.jpg", Ui.Text(tPhotoForm, "PhotoCaptionLabel"));
+					Ui.Answer(Ui.Pick(tGood, new List<string>()));
+					Ui.Click(tPhotoForm, "SelectPhotoMenuItem");
+					Assert.StartsWith("320 x 200, ", Ui.Text(tPhotoForm, "PhotoInfoLabel"));
+				});
+				Assert.Single(Ui.m_tMessages);
+				Assert.Contains("GDI+", Ui.m_tMessages[0]);
+			});
+		}
+
+		[Fact]
 		public void BackClosesThePhotoScreen()
 		{
 			Ui.Run(() =>
