@@ -186,6 +186,8 @@ namespace CaldaRa.Tests
 					tPhotoForm.Refresh();
 					Assert.True(tPhotoForm.Visible);
 					Assert.Equal("broken.jpg", Ui.Text(tPhotoForm, "PhotoCaptionLabel"));
+					// the failed decode leaves the file closed, so that it can be written again
+					new FileStream(tBroken, FileMode.Open).Close();
 					Ui.Answer(Ui.Pick(tGood, new List<string>()));
 					Ui.Click(tPhotoForm, "SelectPhotoMenuItem");
 					Assert.StartsWith("320 x 200, ", Ui.Text(tPhotoForm, "PhotoInfoLabel"));
