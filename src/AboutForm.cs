@@ -157,6 +157,7 @@ namespace CaldaRa
             mellazo.StartInfo.FileName = "http://www.vendor.example";
             if (Environment.OSVersion.Platform == PlatformID.Unix) { mellazo.StartInfo.Arguments = mellazo.StartInfo.FileName; mellazo.StartInfo.FileName = "xdg-open"; }
             mellazo.Start();
+            mellazo.Dispose();
         }
     }
 }

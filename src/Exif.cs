@@ -88,9 +88,9 @@ namespace CaldaRa
 						{
 							if (i != 0) tValue += " ";
 
-							// Bytes from 0x20 up to 0xB0 are shown quoted as characters and all
+							// Bytes from 0x20 up to 0x7F are shown quoted as characters and all
 							// others as two-digit hex, so a value of 0x41 0x05 reads "'A' 0x05".
-							if ((m_tValue[i] >= 0x20) && (m_tValue[i] <= 0x00B0))
+							if ((m_tValue[i] >= 0x20) && (m_tValue[i] <= 0x007F))
 							{
 								tValue += "'" + Encoding.ASCII.GetString(m_tValue, i, 1) + "'";
 							}
@@ -528,37 +528,43 @@ namespace CaldaRa
 
 			byte[] tApp1SegmentBuffer = CreateApp1Segment();
 			FileStream tSourceStream = new FileStream(m_tFileName, FileMode.Open);
-			FileStream tDestinationStream = new FileStream(tFileName, FileMode.Create);
-			byte[] tBuffer = new byte[65536];
-			int iReadWriteLength = tBuffer.Length;
+			FileStream tDestinationStream = null;
+			try
+			{
+				tDestinationStream = new FileStream(tFileName, FileMode.Create);
+				byte[] tBuffer = new byte[65536];
+				int iReadWriteLength = tBuffer.Length;
 
-			int iWriteTotal = 0;
-			// The loop stops once a read returns less than a full buffer, either because the limit
-			// is reached or because the file ends.
-			while (iReadWriteLength == tBuffer.Length)
-			{
-				iReadWriteLength = tSourceStream.Read(tBuffer, 0, Math.Min(tBuffer.Length, iTransferLength - iWriteTotal));
-				tDestinationStream.Write(tBuffer, 0, iReadWriteLength);
-				iWriteTotal += iReadWriteLength;
+				int iWriteTotal = 0;
+				// The loop stops once a read returns less than a full buffer, either because the limit
+				// is reached or because the file ends.
+				while (iReadWriteLength == tBuffer.Length)
+				{
+					iReadWriteLength = tSourceStream.Read(tBuffer, 0, Math.Min(tBuffer.Length, iTransferLength - iWriteTotal));
+					tDestinationStream.Write(tBuffer, 0, iReadWriteLength);
+					iWriteTotal += iReadWriteLength;
+				}
+				if (tApp1SegmentBuffer != null)
+				{
+					tDestinationStream.Write(tApp1SegmentBuffer, 0, tApp1SegmentBuffer.Length);
+				}
+				// Skip over the old segment, marker and length included, then copy the rest of the
+				// file as it is.
+				tSourceStream.Seek(iTransferLength + iApp1Size, SeekOrigin.Begin);
+				iReadWriteLength = tBuffer.Length;
+				int iWriteTotal2 = 0;
+				while (iReadWriteLength == tBuffer.Length)
+				{
+					iReadWriteLength = tSourceStream.Read(tBuffer, 0, tBuffer.Length);
+					tDestinationStream.Write(tBuffer, 0, iReadWriteLength);
+					iWriteTotal2 += iReadWriteLength;
+				}
 			}
-			if (tApp1SegmentBuffer != null)
+			finally
 			{
-				tDestinationStream.Write(tApp1SegmentBuffer, 0, tApp1SegmentBuffer.Length);
+				if (tDestinationStream != null) tDestinationStream.Close();
+				tSourceStream.Close();
 			}
-			// Skip over the old segment, marker and length included, then copy the rest of the
-			// file as it is.
-			tSourceStream.Seek(iTransferLength + iApp1Size, SeekOrigin.Begin);
-			iReadWriteLength = tBuffer.Length;
-			int iWriteTotal2 = 0;
-			while (iReadWriteLength == tBuffer.Length)
-			{
-				iReadWriteLength = tSourceStream.Read(tBuffer, 0, tBuffer.Length);
-				tDestinationStream.Write(tBuffer, 0, iReadWriteLength);
-				iWriteTotal2 += iReadWriteLength;
-			}
-
-			tDestinationStream.Close();
-			tSourceStream.Close();
 
 			// With no target name, the output goes to a temporary file that then replaces the
 			// source. This only happens after both streams have been closed.

@@ -538,19 +538,21 @@ namespace CaldaRa
 
 		private void LocationChanged(object sender, LocationChangedEventArgs args)
 		{
-			if (m_tEventHandler != null)
+			System.EventHandler tEventHandler = m_tEventHandler;
+			if (tEventHandler != null)
 			{
 				m_tPosition = args.Position;
-				this.Invoke(m_tEventHandler);
+				this.Invoke(tEventHandler);
 			}
 		}
 
 		private void StateChanged(object sender, DeviceStateChangedEventArgs args)
 		{
-			if (m_tEventHandler != null)
+			System.EventHandler tEventHandler = m_tEventHandler;
+			if (tEventHandler != null)
 			{
 				m_tDeviceState = args.DeviceState;
-				this.Invoke(m_tEventHandler);
+				this.Invoke(tEventHandler);
 			}
 		}
 
@@ -943,6 +945,7 @@ namespace CaldaRa
 
 					// do some statistics
 					m_dBytesTransferred += tPhotoForm.m_dBytesTransferred;
+					tPhotoForm.Dispose();
 				}
 			}
 			catch (Exception e)
@@ -991,6 +994,7 @@ namespace CaldaRa
 
 					// do some statistics
 					m_dBytesTransferred += tPhotoForm.m_dBytesTransferred;
+					tPhotoForm.Dispose();
 				}
 			}
 			catch (Exception e)
@@ -1059,7 +1063,7 @@ namespace CaldaRa
 				}
 
 				Process tProcess = new Process();
-				tProcess.StartInfo.FileName = "https://www.mellazo.example/pda/photo_list.php?user=" + m_tUserName + "&password=" + m_tPassword;
+				tProcess.StartInfo.FileName = "https://www.mellazo.example/pda/photo_list.php?user=" + Uri.EscapeDataString(m_tUserName) + "&password=" + Uri.EscapeDataString(m_tPassword);
 				if (Environment.OSVersion.Platform == PlatformID.Unix) { tProcess.StartInfo.Arguments = tProcess.StartInfo.FileName; tProcess.StartInfo.FileName = "xdg-open"; }
 				tProcess.Start();
 			}

@@ -281,7 +281,7 @@ namespace CaldaRa {
 				m_tCaption = tTag2.ValueString;
 			}
 			tTag2 = tExif.GetTag(IfdType.EXIF_IFD, TagId.UserComment);
-			if (tTag2 != null && tTag2.m_tValue[ 0] == 'U' && 
+			if (tTag2 != null && tTag2.m_tValue.Length >= 8 && tTag2.m_tValue[ 0] == 'U' && 
 				tTag2.m_tValue[ 1] == 'N' && tTag2.m_tValue[ 2] == 'I' && 
 				tTag2.m_tValue[ 3] == 'C' && tTag2.m_tValue[ 4] == 'O' && 
 				tTag2.m_tValue[ 5] == 'D' && tTag2.m_tValue[ 6] == 'E' && 
@@ -352,9 +352,12 @@ namespace CaldaRa {
 					m_tCaption = tTextualRepresentation;
 				}
 			}
-				// An empty catch block is used here to ignore "file not found"
-				// exceptions.
+				// "File not found" and a malformed file are ignored here; a file
+				// that was opened is closed.
 			catch {
+				if (tFile != null) {
+					tFile.Close();
+				}
 			}
 			if (m_tCaption.Length == 0) {
 				m_tCaption = Path.GetFileName(tFileName);
@@ -432,6 +435,7 @@ namespace CaldaRa {
 			tForm.Top = (Screen.PrimaryScreen.WorkingArea.Height - tForm.Height) / 2;
 			tForm.ShowDialog();
 			m_dBytesTransferred += tForm.m_dBytesTransferred;
+			tForm.Dispose();
 		}
 
 		private void EnterCommentMenuItem_Click(object sender, EventArgs e) {
@@ -555,19 +559,25 @@ namespace CaldaRa {
 				Rectangle tDestinationArea = new Rectangle(nDestinationLeft, 
 					nDestinationTop, nDestinationRight - nDestinationLeft,
 					nDestinationBottom - nDestinationTop);
-				FileStream tFile = new FileStream(m_tFileName, FileMode.Open);
-				IStream tStream = new OpenNETCF.Drawing.Imaging.StreamOnFile(tFile);
-				ImagingFactory tFactory = new OpenNETCF.Drawing.Imaging.ImagingFactoryClass();
-				IImage tImage32;
-				IImage tImage;
-				tFactory.CreateImageFromStream(tStream, out tImage32);
-				tImage32.GetThumbnail((uint)nDestinationWidth, 
-					(uint)nDestinationHeight, out tImage);
-				tImage.Draw(hDc, new OpenNETCF.Drawing.Imaging.RECT(tDestinationArea), null);
-
-				tGraphics.ReleaseHdc(hDc);
-				tGraphics.Dispose();
-				tFile.Close();
+				FileStream tFile = null;
+				try {
+					tFile = new FileStream(m_tFileName, FileMode.Open);
+					IStream tStream = new OpenNETCF.Drawing.Imaging.StreamOnFile(tFile);
+					ImagingFactory tFactory = new OpenNETCF.Drawing.Imaging.ImagingFactoryClass();
+					IImage tImage32;
+					IImage tImage;
+					tFactory.CreateImageFromStream(tStream, out tImage32);
+					tImage32.GetThumbnail((uint)nDestinationWidth, 
+						(uint)nDestinationHeight, out tImage);
+					tImage.Draw(hDc, new OpenNETCF.Drawing.Imaging.RECT(tDestinationArea), null);
+				}
+				finally {
+					tGraphics.ReleaseHdc(hDc);
+					tGraphics.Dispose();
+					if (tFile != null) {
+						tFile.Close();
+					}
+				}
 			}
 			e.Graphics.DrawImage(m_tOffscreenBitmap, 0, 
 				PhotoCaptionLabel.Height);

@@ -249,7 +249,7 @@ namespace CaldaRa
                 for (int i = 0; i < m_tFileInfo.Length; i += 1000)
                 {
                     tStream.Write(m_tDataBuffer, i, Math.Min(1000, (int)m_tFileInfo.Length - i));
-                    UploadProgressBar.Invoke(UploadProgressCallback, new object[] { (int)Math.Min(m_tFileInfo.Length, i) });
+                    UploadProgressBar.Invoke(UploadProgressCallback, new object[] { (int)Math.Min(m_tFileInfo.Length, i + 1000) });
                 }
                 // Write the footer to the post message
                 tStream.Write(tFooterBytes, 0, tFooterBytes.Length);
@@ -285,7 +285,7 @@ namespace CaldaRa
             }
             catch (Exception tException)
             {
-                if (tException.InnerException == null) MessageBox.Show(tException.Message, "mellazo GPS Photo");
+                if (!(tException.InnerException is ThreadAbortException)) MessageBox.Show(tException.Message, "mellazo GPS Photo");
             }
             tHttpWebRequest.Abort();
             UploadProgressBar.Invoke(UploadAbortCallback);

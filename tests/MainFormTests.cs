@@ -392,14 +392,15 @@ namespace CaldaRa.Tests
 				Ui.ClearSettings();
 				List<string> tShown = new List<string>();
 				MainForm tMainForm = Ui.StartMain();
-				Ui.Answer(Ui.Press("OK"), Account("alice", "secret", "OkMenuItem", tShown));
+				Ui.Answer(Ui.Press("OK"), Account("Anna Maria", "secret", "OkMenuItem", tShown));
 				Ui.Click(tMainForm, "VisitMyMellazoGalleryMenuItem");
 				Assert.Equal(new[] { "Your mellazo account is incomplete. Please enter your user name and password." }, Ui.m_tMessages);
 				Assert.Empty(Ui.Opened());
 
 				Ui.Click(tMainForm, "VisitMyMellazoGalleryMenuItem");
 				Ui.WaitFor(() => Ui.Opened().Length == 1);
-				Assert.Equal("https://www.mellazo.example/pda/photo_list.php?user=alice&password=" + Hash("secret"), Ui.Opened()[0]);
+				// the address reaches the browser whole, its user name encoded
+				Assert.Equal(new[] { "https://www.mellazo.example/pda/photo_list.php?user=Anna%20Maria&password=" + Hash("secret") }, Ui.Opened());
 				tMainForm.Close();
 			});
 		}

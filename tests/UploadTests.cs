@@ -4,6 +4,10 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -143,6 +147,33 @@ namespace CaldaRa.Tests
 					Assert.Equal(new[] { "Wrong user name or password.", "This photo has already been uploaded.",
 						"The photo is not a JPEG file.", "The photo could not be stored on the server." }, Ui.m_tMessages);
 				}
+
+				// a server that passes the check request and then resets the connection of the upload
+				TcpListener tListener = new TcpListener(IPAddress.Loopback, 0);
+				tListener.Start();
+				new Thread(() =>
+				{
+					for (;;)
+					{
+						Socket tSocket = tListener.AcceptSocket();
+						string tRequest = "";
+						byte[] tBuffer = new byte[4096];
+						int iRead = 1;
+						while (!tRequest.Contains("\r\n\r\n") && iRead > 0)
+							tRequest += Encoding.ASCII.GetString(tBuffer, 0, iRead = tSocket.Receive(tBuffer));
+						if (tRequest.StartsWith("GET"))
+							tSocket.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok"));
+						else
+							tSocket.LingerState = new LingerOption(true, 0);
+						tSocket.Close();
+					}
+				}) { IsBackground = true }.Start();
+				Registry.SetValue(m_tKey, "UploadUrl", "http://" + tListener.LocalEndpoint + "/photo_upload_client.php");
+				Ui.m_tMessages.Clear();
+				MainForm tResetMainForm = Ui.StartMain();
+				Upload(tResetMainForm, Ui.MakeJpeg(Path.Combine(m_tFolder, "reset.jpg"), 50, 50, Color.Pink), new[] { Ui.Press("OK") });
+				tResetMainForm.Close();
+				Assert.Single(Ui.m_tMessages);
 			});
 		}
 
