@@ -1,5 +1,3 @@
-#region
-
 using System;
 using System.ComponentModel;
 using System.Drawing;
@@ -12,8 +10,6 @@ using Microsoft.WindowsCE.Forms;
 using Microsoft.WindowsMobile.Forms;
 using OpenNETCF.Drawing.Imaging;
 using OpenNETCF.Runtime.InteropServices.ComTypes;
-
-#endregion
 
 namespace CaldaRa {
 	public class PhotoForm : Form {
@@ -119,8 +115,7 @@ namespace CaldaRa {
 		private string GetExifValue(ImageProperty tProperty) {
 			if (tProperty.GetValue().GetType() == typeof(byte[])) {
 				string tDest = Encoding.ASCII.GetString(
-					(byte [])tProperty.GetValue(), 0,
-					((byte[])tProperty.GetValue()).Length);
+					(byte[])tProperty.GetValue());
 				if (tDest.IndexOf('\0') > 0) {
 					return tDest.Substring(0, tDest.IndexOf('\0'));
 				} else {
@@ -133,17 +128,17 @@ namespace CaldaRa {
 
 		private double ConvertPosition(string tPosition, string tDirection) {
 			double dPosition = 0;
-			double d1 = 0;
-			double d2 = 0;
-			double d3 = 0;
+			double dDegrees = 0;
+			double dMinutes = 0;
+			double dSeconds = 0;
 			int iLength = tPosition.Length;
 			int i = 0;
-			double dEnumerator = 0;
+			double dNumerator = 0;
 			double dDenominator = 0;
 			for (; i < iLength && tPosition[i] != '/'; i++) {
 				if (tPosition[i] >= '0' && tPosition[i] <= '9') {
-					dEnumerator *= 10;
-					dEnumerator += (tPosition[i] - '0');
+					dNumerator *= 10;
+					dNumerator += (tPosition[i] - '0');
 				}
 			}
 			i++;
@@ -154,13 +149,13 @@ namespace CaldaRa {
 				}
 			}
 			if (dDenominator != 0) {
-				d1 = (dEnumerator / dDenominator);
+				dDegrees = (dNumerator / dDenominator);
 			}
-			dEnumerator = 0;
+			dNumerator = 0;
 			for (; i < iLength && tPosition[i] != '/'; i++) {
 				if (tPosition[i] >= '0' && tPosition[i] <= '9') {
-					dEnumerator *= 10;
-					dEnumerator += (tPosition[i] - '0');
+					dNumerator *= 10;
+					dNumerator += (tPosition[i] - '0');
 				}
 			}
 			i++;
@@ -172,13 +167,13 @@ namespace CaldaRa {
 				}
 			}
 			if (dDenominator != 0) {
-				d2 = (dEnumerator / dDenominator);
+				dMinutes = (dNumerator / dDenominator);
 			}
-			dEnumerator = 0;
+			dNumerator = 0;
 			for (; i < iLength && tPosition[i] != '/'; i++) {
 				if (tPosition[i] >= '0' && tPosition[i] <= '9') {
-					dEnumerator *= 10;
-					dEnumerator += (tPosition[i] - '0');
+					dNumerator *= 10;
+					dNumerator += (tPosition[i] - '0');
 				}
 			}
 			i++;
@@ -190,9 +185,9 @@ namespace CaldaRa {
 				}
 			}
 			if (dDenominator != 0) {
-				d3 = (dEnumerator / dDenominator);
+				dSeconds = (dNumerator / dDenominator);
 			}
-			dPosition = d1 + d2 / 60 + d3 / 3600;
+			dPosition = dDegrees + dMinutes / 60 + dSeconds / 3600;
 			if (tDirection[0] == 'S' || tDirection[0] == 'W') {
 				dPosition = -dPosition;
 			}
@@ -200,34 +195,33 @@ namespace CaldaRa {
 		}
 
 		private void WriteExifInfo() {
-			Exif tExif;
-			tExif = new Exif(m_tFileName);
+			Exif tExif = new Exif(m_tFileName);
 
 			if (m_dLatitude != 0 && m_dLongitude != 0) {
 				tExif.ClearIfd(IfdType.GPS_IFD);
 				tExif.AddTag(IfdType.IFD0, TagId.GPSIFD, TagType.LONG,
-					new byte[0x4]);
+					new byte[4]);
 				tExif.AddTag(IfdType.GPS_IFD, TagId.GPSVersionID, 
-					TagType.BYTE, new byte[0x4]{0x02, 0x02, 0x00, 0x00});
+					TagType.BYTE, new byte[] {2, 2, 0, 0});
 	
-				uint tD = (uint)Math.Abs(m_dLatitude);
-				uint tM = (uint)(Math.Abs(m_dLatitude) * 60) % 60;
-				uint tS = ((uint)(Math.Abs(m_dLatitude) * 3600 * 1000))
+				uint uiDegrees = (uint)Math.Abs(m_dLatitude);
+				uint uiMinutes = (uint)(Math.Abs(m_dLatitude) * 60) % 60;
+				uint uiSeconds = ((uint)(Math.Abs(m_dLatitude) * 3600 * 1000))
 					% 60000;
 				tExif.AddTag(IfdType.GPS_IFD, TagId.GPSLatitude, 
 					TagType.RATIONAL, tExif.ConvertToRational(
-						tD, 1, tM, 1, tS, 1000));
+						uiDegrees, 1, uiMinutes, 1, uiSeconds, 1000));
 				tExif.AddTag(IfdType.GPS_IFD, TagId.GPSLatitudeRef, 
 					TagType.ASCII, (m_dLatitude < 0) 
 					? tExif.ConvertToAscii("S") 
 					: tExif.ConvertToAscii("N"));
 				
-				tD = (uint)Math.Abs(m_dLongitude);
-				tM = (uint)(Math.Abs(m_dLongitude) * 60) % 60;
-				tS = ((uint)(Math.Abs(m_dLongitude) * 3600 * 1000)) % 60000;
+				uiDegrees = (uint)Math.Abs(m_dLongitude);
+				uiMinutes = (uint)(Math.Abs(m_dLongitude) * 60) % 60;
+				uiSeconds = ((uint)(Math.Abs(m_dLongitude) * 3600 * 1000)) % 60000;
 				tExif.AddTag(IfdType.GPS_IFD, TagId.GPSLongitude, 
 					TagType.RATIONAL, tExif.ConvertToRational(
-						tD, 1, tM, 1, tS, 1000));
+						uiDegrees, 1, uiMinutes, 1, uiSeconds, 1000));
 				tExif.AddTag(IfdType.GPS_IFD, TagId.GPSLongitudeRef, 
 					TagType.ASCII, (m_dLongitude < 0) 
 					? tExif.ConvertToAscii("W") 
@@ -238,7 +232,7 @@ namespace CaldaRa {
 					TagId.ImageDescription, TagType.ASCII, 
 					tExif.ConvertToAscii(m_tCaption));
 				tExif.AddTag(IfdType.IFD0, TagId.ExifIFD, 
-					TagType.LONG, new byte[0x4]);
+					TagType.LONG, new byte[4]);
 				tExif.AddTag(IfdType.EXIF_IFD, 
 					TagId.UserComment, TagType.UNDEFINED, 
 					tExif.ConvertToUnicode(m_tCaption));
@@ -251,7 +245,6 @@ namespace CaldaRa {
 			string tLatitudeRef = "";
 			string tLongitude = "";
 			string tLongitudeRef = "";
-			CultureInfo tCulture = new CultureInfo("en-us");
 
 			Exif tExif = new Exif(tFileName);
 			foreach (Tag tTag in tExif.m_tIfdList[(int)IfdType.GPS_IFD].m_tTags) {
@@ -352,9 +345,9 @@ namespace CaldaRa {
 					m_tCaption = tTextualRepresentation;
 				}
 			}
+			catch {
 				// "File not found" and a malformed file are ignored here; a file
 				// that was opened is closed.
-			catch {
 				if (tFile != null) {
 					tFile.Close();
 				}
@@ -412,13 +405,13 @@ namespace CaldaRa {
 		}
 
 		private void UploadToMellazoMenuItem_Click(object sender, EventArgs e) {
-			DialogResult tDg;
+			DialogResult tDialogResult;
 			if (m_bPromptBillableEvents) {
-				tDg = MessageBox.Show(
+				tDialogResult = MessageBox.Show(
 					Properties.Text.STR_mellazoRes_billable_event_internet, "mellazo GPS Photo",
 					MessageBoxButtons.YesNo, MessageBoxIcon.Question,
 					MessageBoxDefaultButton.Button1);
-				if (tDg == DialogResult.No) {
+				if (tDialogResult == DialogResult.No) {
 					return;
 				}
 			}
@@ -463,13 +456,13 @@ namespace CaldaRa {
 					MessageBoxDefaultButton.Button1);
 				return;
 			}
-			DialogResult tDg = MessageBox.Show(
+			DialogResult tDialogResult = MessageBox.Show(
 				Properties.Text.STR_locRes_use_last_known_position + " (" +
 				m_dLastValidLatitude.ToString("0.00000", tCulture) + ", " + 
 				m_dLastValidLongitude.ToString("0.00000", tCulture) + ")",
 				"mellazo GPS Photo", MessageBoxButtons.OKCancel,
 				MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
-			if (tDg == DialogResult.Cancel) {
+			if (tDialogResult == DialogResult.Cancel) {
 				return;
 			}
 			m_dLatitude = m_dLastValidLatitude;
@@ -526,10 +519,10 @@ namespace CaldaRa {
 				return;
 			}
 			if (m_tOffscreenBitmap == null) {
-				int tHeight = Height - PhotoCaptionLabel.Height - 
+				int iHeight = Height - PhotoCaptionLabel.Height - 
 					PhotoLocationLabel.Height - PhotoInfoLabel.Height - 
 					GpsStatusBar.Height;
-				m_tOffscreenBitmap = new Bitmap(Width, tHeight);
+				m_tOffscreenBitmap = new Bitmap(Width, iHeight);
 				Graphics tGraphics = Graphics.FromImage(m_tOffscreenBitmap);
 				tGraphics.FillRectangle(m_tBackgroundBrush, 0, 0, Width, Height);
 				IntPtr hDc = tGraphics.GetHdc();
@@ -539,22 +532,22 @@ namespace CaldaRa {
 				int nDestinationBottom;
 				int nDestinationWidth;
 				int nDestinationHeight;
-				double dScreenAspect = (double)Width / tHeight;
+				double dScreenAspect = (double)Width / iHeight;
 				double dPhotoAspect = (double)m_iPhotoWidth / m_iPhotoHeight;
 				if (dPhotoAspect >= dScreenAspect) {
 					nDestinationWidth = Width;
 					nDestinationHeight = (int)(Width / dPhotoAspect);
 					nDestinationLeft = 0;
-					nDestinationTop = (tHeight - nDestinationHeight) / 2;
+					nDestinationTop = (iHeight - nDestinationHeight) / 2;
 					nDestinationRight = Width;
 					nDestinationBottom = nDestinationTop + nDestinationHeight;
 				} else {
-					nDestinationWidth = (int)(tHeight * dPhotoAspect);
-					nDestinationHeight = tHeight;
+					nDestinationWidth = (int)(iHeight * dPhotoAspect);
+					nDestinationHeight = iHeight;
 					nDestinationLeft = (Width - nDestinationWidth) / 2;
 					nDestinationTop = 0;
 					nDestinationRight = nDestinationLeft + nDestinationWidth;
-					nDestinationBottom = tHeight;
+					nDestinationBottom = iHeight;
 				}
 				Rectangle tDestinationArea = new Rectangle(nDestinationLeft, 
 					nDestinationTop, nDestinationRight - nDestinationLeft,
@@ -564,12 +557,12 @@ namespace CaldaRa {
 					tFile = new FileStream(m_tFileName, FileMode.Open);
 					IStream tStream = new OpenNETCF.Drawing.Imaging.StreamOnFile(tFile);
 					ImagingFactory tFactory = new OpenNETCF.Drawing.Imaging.ImagingFactoryClass();
-					IImage tImage32;
 					IImage tImage;
-					tFactory.CreateImageFromStream(tStream, out tImage32);
-					tImage32.GetThumbnail((uint)nDestinationWidth, 
-						(uint)nDestinationHeight, out tImage);
-					tImage.Draw(hDc, new OpenNETCF.Drawing.Imaging.RECT(tDestinationArea), null);
+					IImage tThumbnail;
+					tFactory.CreateImageFromStream(tStream, out tImage);
+					tImage.GetThumbnail((uint)nDestinationWidth, 
+						(uint)nDestinationHeight, out tThumbnail);
+					tThumbnail.Draw(hDc, new OpenNETCF.Drawing.Imaging.RECT(tDestinationArea), null);
 				}
 				finally {
 					tGraphics.ReleaseHdc(hDc);
