@@ -8,7 +8,7 @@ namespace CaldaRa
 {
 	/// <summary>
 	/// Describes all the different IFD types used in EXIF files.
-	/// <summary>
+	/// </summary>
 	public enum IfdType
 	{
 		/// IFD0 type, contains information of the main image (if there is one). 
@@ -27,16 +27,16 @@ namespace CaldaRa
 
 	/// <summary>
 	/// Define a <c>Tag</c> class.
-	/// <summary>
+	/// </summary>
 	public class Tag
 	{
-		/// Exif of Tag Id 
+		/// Tag id
 		public TagId m_tId;
-		/// Exif of Tag Type 
+		/// Tag type
 		public TagType m_tType;
-		/// Exif of Tag count 
+		/// Tag count, in values of the tag type
 		public int m_iSize;
-		/// Exif of Tag Value 
+		/// Tag value
 		public byte[] m_tValue;
 
 		/// <summary>
@@ -193,17 +193,17 @@ namespace CaldaRa
 
 	/// <summary>
 	/// Define an <c>Ifd</c> class.
-	/// <summary>
+	/// </summary>
 	public class Ifd
 	{
-		///  Exif of IFD Type 
+		/// IFD type
 		public IfdType m_tIfdType = IfdType.UNDEFINED;
-		/// Exif of Tags 
+		/// Tags
 		public ArrayList m_tTags = new ArrayList();
 
 		/// <summary>
 		/// Initialize a new instance of the <c>Ifd</c> class.
-		/// <summary>
+		/// </summary>
 		/// <param name="tIfdType">IFD type</param>
 		public Ifd(IfdType tIfdType)
 		{
@@ -261,18 +261,18 @@ namespace CaldaRa
 
 	/// <summary>
 	/// Define a <c>TiffInfo</c> class.
-	/// <summary>
+	/// </summary>
 	internal class TiffInfo
 	{
-		/// Exif of little endian is true if byte line product TIFF header. 
+		/// True if the TIFF header gives little-endian byte order.
 		public bool m_bLittleEndian;
-		/// Exif of Version number 
+		/// Version number
 		public int m_iVersionNumber;
 	};
 
 	/// <summary>
 	/// Define an <c>Exif</c> class.
-	/// <summary>
+	/// </summary>
 	public class Exif
 	{		
 		private byte[] m_tBuffer;
@@ -283,14 +283,14 @@ namespace CaldaRa
 		private int m_iApp1Size;
 		private string m_tFileName = "";
 		private bool[] m_bIfdRead = new bool[5];
-		/// Exif of Thumbnail buffer 
+		/// Thumbnail buffer
 		public byte[] m_tThumbnailBuffer;
-		/// Exif of IFD Tag List 
+		/// IFDs, indexed by IfdType
 		public Ifd[] m_tIfdList = new Ifd[5];
 
 		/// <summary>
 		/// Initialize a new instance of the <c>Exif</c> class.
-		/// <summary>
+		/// </summary>
 		/// <param name="tFileName">name of file</param>
 		public Exif(string tFileName)
 		{
@@ -310,7 +310,7 @@ namespace CaldaRa
 
 		/// <summary>
 		/// Finalize a <c>Exif</c> instance.
-		/// <summary>
+		/// </summary>
 		~Exif()
 		{
 			//Clear all
@@ -321,7 +321,7 @@ namespace CaldaRa
 		}
 
 		/// <summary>
-		/// Convert Ascii code and return buffer wiith result byte array.
+		/// Convert Ascii code and return buffer with result byte array.
 		/// </summary>
 		/// <param name="tString">The string to be converted.</param>
 		/// <returns>A converted string data.</returns>
@@ -335,10 +335,10 @@ namespace CaldaRa
 		}
 
 		/// <summary>
-		/// Convert unit of parameter into byte array.
+		/// Convert uint values into a byte array.
 		/// </summary>
-		/// <param name="tUintBuffer">The unit to be converted.</param>
-		/// <returns>A converted integer.</returns>
+		/// <param name="tUintBuffer">The uint values to be converted.</param>
+		/// <returns>The converted bytes.</returns>
 		public byte[] ConvertToRational(params uint[] tUintBuffer)
 		{
 			byte[] tByteBuffer = new byte[tUintBuffer.Length * 4];
@@ -356,7 +356,7 @@ namespace CaldaRa
 		}
 
 		/// <summary>
-		/// Convert to unicode code and return buffer wiith result byte array.
+		/// Convert to unicode code and return buffer with result byte array.
 		/// </summary>
 		/// <param name="tString">The string to be converted.</param>
 		/// <returns>A converted string data.</returns>
@@ -382,7 +382,7 @@ namespace CaldaRa
 		/// Add EXIF Tag.
 		/// </summary>
 		/// <param name="tIfdType">Enum IFD type</param>
-		/// <param name="TagId">Enum Tagid</param>
+		/// <param name="tTagId">Enum Tagid</param>
 		/// <param name="tTagType">Enum Tag type</param>
 		/// <param name="tTagValue">Tag value</param>
 		/// <returns>0=Success</returns>
@@ -442,7 +442,7 @@ namespace CaldaRa
 		/// Remove EXIF Tag.
 		/// </summary>
 		/// <param name="tIfdType">Enum IFD type</param>
-		/// <param name="TagId">Enum Tagid</param>
+		/// <param name="tTagId">Enum Tagid</param>
 		/// <returns>0=Success</returns>
 		public int RemoveTag(IfdType tIfdType, TagId tTagId)
 		{
@@ -463,7 +463,7 @@ namespace CaldaRa
 		/// Get Exif tag of certain IFD.
 		/// </summary>
 		/// <param name="tIfdType">Enum IFD type</param>
-		/// <param name="TagId">Enum Tagid</param>
+		/// <param name="tTagId">Enum Tagid</param>
 		/// <returns>Tag class</returns>
 		public Tag GetTag(IfdType tIfdType, TagId tTagId)
 		{
@@ -552,12 +552,10 @@ namespace CaldaRa
 				// file as it is.
 				tSourceStream.Seek(iTransferLength + iApp1Size, SeekOrigin.Begin);
 				iReadWriteLength = tBuffer.Length;
-				int iWriteTotal2 = 0;
 				while (iReadWriteLength == tBuffer.Length)
 				{
 					iReadWriteLength = tSourceStream.Read(tBuffer, 0, tBuffer.Length);
 					tDestinationStream.Write(tBuffer, 0, iReadWriteLength);
-					iWriteTotal2 += iReadWriteLength;
 				}
 			}
 			finally
@@ -625,11 +623,11 @@ namespace CaldaRa
 				{
 					// Offsets are relative to the TIFF header, which starts 10 bytes into the
 					// buffer, so 10 is subtracted here and added back when copying.
-					int ExtensionOffset = exifIfd.ExtensionOffset + index - 10;
-					int GpsOffset;
-					int InteroperabilityOffset;
-					int ThumbnailOffset;
-					int ExifOffset;
+					int extensionOffset = exifIfd.ExtensionOffset + index - 10;
+					int gpsOffset;
+					int interoperabilityOffset;
+					int thumbnailOffset;
+					int exifOffset;
 
 					//Number of tags in this IFD
 					buffer[index++] = (byte)(exifIfd.m_tTags.Count);
@@ -643,32 +641,32 @@ namespace CaldaRa
 							case TagId.GPSIFD:
 								// Pointer values are rewritten from the current sizes, because
 								// IFDs are laid out one after another in slot order.
-								GpsOffset = 8 + m_tIfdList[0].Size + m_tIfdList[1].Size;
-								exifTag.m_tValue[0] = (byte)GpsOffset;
-								exifTag.m_tValue[1] = (byte)(GpsOffset >> 8);
-								exifTag.m_tValue[2] = (byte)(GpsOffset >> 16);
-								exifTag.m_tValue[3] = (byte)(GpsOffset >> 24);
+								gpsOffset = 8 + m_tIfdList[0].Size + m_tIfdList[1].Size;
+								exifTag.m_tValue[0] = (byte)gpsOffset;
+								exifTag.m_tValue[1] = (byte)(gpsOffset >> 8);
+								exifTag.m_tValue[2] = (byte)(gpsOffset >> 16);
+								exifTag.m_tValue[3] = (byte)(gpsOffset >> 24);
 								break;
 							case TagId.InteroperabilityIFD:
-								InteroperabilityOffset = 8 + m_tIfdList[0].Size + m_tIfdList[1].Size +m_tIfdList[2].Size;
-								exifTag.m_tValue[0] = (byte)InteroperabilityOffset;
-								exifTag.m_tValue[1] = (byte)(InteroperabilityOffset >> 8);
-								exifTag.m_tValue[2] = (byte)(InteroperabilityOffset >> 16);
-								exifTag.m_tValue[3] = (byte)(InteroperabilityOffset >> 24);
+								interoperabilityOffset = 8 + m_tIfdList[0].Size + m_tIfdList[1].Size +m_tIfdList[2].Size;
+								exifTag.m_tValue[0] = (byte)interoperabilityOffset;
+								exifTag.m_tValue[1] = (byte)(interoperabilityOffset >> 8);
+								exifTag.m_tValue[2] = (byte)(interoperabilityOffset >> 16);
+								exifTag.m_tValue[3] = (byte)(interoperabilityOffset >> 24);
 								break;
 							case TagId.ExifIFD:
-								ExifOffset = 8 + m_tIfdList[0].Size;
-								exifTag.m_tValue[0] = (byte)ExifOffset;
-								exifTag.m_tValue[1] = (byte)(ExifOffset >> 8);
-								exifTag.m_tValue[2] = (byte)(ExifOffset >> 16);
-								exifTag.m_tValue[3] = (byte)(ExifOffset >> 24);
+								exifOffset = 8 + m_tIfdList[0].Size;
+								exifTag.m_tValue[0] = (byte)exifOffset;
+								exifTag.m_tValue[1] = (byte)(exifOffset >> 8);
+								exifTag.m_tValue[2] = (byte)(exifOffset >> 16);
+								exifTag.m_tValue[3] = (byte)(exifOffset >> 24);
 								break;
 							case TagId.JPEGInterchangeFormat:
-								ThumbnailOffset = 8 + m_tIfdList[0].Size + m_tIfdList[1].Size + m_tIfdList[2].Size + m_tIfdList[3].Size + m_tIfdList[4].Size;
-								exifTag.m_tValue[0] = (byte)ThumbnailOffset;
-								exifTag.m_tValue[1] = (byte)(ThumbnailOffset >> 8);
-								exifTag.m_tValue[2] = (byte)(ThumbnailOffset >> 16);
-								exifTag.m_tValue[3] = (byte)(ThumbnailOffset >> 24);
+								thumbnailOffset = 8 + m_tIfdList[0].Size + m_tIfdList[1].Size + m_tIfdList[2].Size + m_tIfdList[3].Size + m_tIfdList[4].Size;
+								exifTag.m_tValue[0] = (byte)thumbnailOffset;
+								exifTag.m_tValue[1] = (byte)(thumbnailOffset >> 8);
+								exifTag.m_tValue[2] = (byte)(thumbnailOffset >> 16);
+								exifTag.m_tValue[3] = (byte)(thumbnailOffset >> 24);
 								break;
 						}
 
@@ -689,18 +687,18 @@ namespace CaldaRa
 						}
 						else
 						{
-							buffer[index++] = (byte)ExtensionOffset;
-							buffer[index++] = (byte)(ExtensionOffset >> 8);
-							buffer[index++] = (byte)(ExtensionOffset >> 16);
-							buffer[index++] = (byte)(ExtensionOffset >> 24);
-							Array.Copy(exifTag.m_tValue, 0, buffer, ExtensionOffset + 10, exifTag.SizeInBytes);
-							ExtensionOffset += exifTag.SizeInBytes;
+							buffer[index++] = (byte)extensionOffset;
+							buffer[index++] = (byte)(extensionOffset >> 8);
+							buffer[index++] = (byte)(extensionOffset >> 16);
+							buffer[index++] = (byte)(extensionOffset >> 24);
+							Array.Copy(exifTag.m_tValue, 0, buffer, extensionOffset + 10, exifTag.SizeInBytes);
+							extensionOffset += exifTag.SizeInBytes;
 						}
 					}		
 			
 					int nextIfdOffset = 0;
 					// Only IFD0 links onward, to IFD1, and only when the thumbnail IFD has tags.
-					if (exifIfd.m_tIfdType == IfdType.IFD0 && m_tIfdList[IfdType.IFD1.GetHashCode()].Size > 0)
+					if (exifIfd.m_tIfdType == IfdType.IFD0 && m_tIfdList[(int)IfdType.IFD1].Size > 0)
 					{
 						nextIfdOffset += this.m_tIfdList[0].Size;
 						nextIfdOffset += this.m_tIfdList[1].Size;
@@ -791,7 +789,7 @@ namespace CaldaRa
 				int iOffset = ReadLong(ref m_tBuffer, ref iIndex);
 				
 				// iIndex is 14 at this point, so iOffset + 6 places the IFD0 offset in the buffer.
-				ReadIfd(ref m_tBuffer, iOffset + iIndex - 8, ref m_tIfdList[0].m_tTags);
+				ReadIfd(ref m_tBuffer, iOffset + iIndex - 8, ref m_tIfdList[(int)IfdType.IFD0].m_tTags);
 
 				ReadThumbnail(ref m_tBuffer);
 			}
@@ -811,7 +809,7 @@ namespace CaldaRa
 				int iOffset = 0;
 				Tag tExifTag = new Tag();
 
-				tExifTag.m_tId = (TagId) ReadWord(ref tBuffer, ref iIndex);;
+				tExifTag.m_tId = (TagId) ReadWord(ref tBuffer, ref iIndex);
 				tExifTag.m_tType = (TagType) ReadWord(ref tBuffer, ref iIndex);
 				tExifTag.m_iSize = ReadLong(ref tBuffer, ref iIndex);
 				// The count is bounded by the buffer length before it is multiplied into a byte
@@ -837,16 +835,16 @@ namespace CaldaRa
 
 				if (!m_tTiffInfo.m_bLittleEndian) ConvertEndian(ref tExifTag);
 
-				switch ((TagId) tExifTag.m_tId)
+				switch (tExifTag.m_tId)
 				{
 					case TagId.GPSIFD:
-						ReadIfd(ref tBuffer, iOffset + 6, ref m_tIfdList[IfdType.GPS_IFD.GetHashCode()].m_tTags);
+						ReadIfd(ref tBuffer, iOffset + 6, ref m_tIfdList[(int)IfdType.GPS_IFD].m_tTags);
 						break;
 					case TagId.InteroperabilityIFD:
-						ReadIfd(ref tBuffer, iOffset + 6, ref m_tIfdList[IfdType.INTEROPERABILITY_IFD.GetHashCode()].m_tTags);
+						ReadIfd(ref tBuffer, iOffset + 6, ref m_tIfdList[(int)IfdType.INTEROPERABILITY_IFD].m_tTags);
 						break;
 					case TagId.ExifIFD:
-						ReadIfd(ref tBuffer, iOffset + 6, ref m_tIfdList[IfdType.EXIF_IFD.GetHashCode()].m_tTags);
+						ReadIfd(ref tBuffer, iOffset + 6, ref m_tIfdList[(int)IfdType.EXIF_IFD].m_tTags);
 						break;
 					case TagId.JPEGInterchangeFormat:
 						this.m_iThumbnailOffset = iOffset + 6;
@@ -863,9 +861,9 @@ namespace CaldaRa
 
 			int iNextIfd = ReadLong(ref tBuffer, ref iIndex);
 			// Only a link out of IFD0 is followed, and it is read as the thumbnail IFD.
-			if (iNextIfd != 0 && (object) tTags == (object) m_tIfdList[0].m_tTags)
+			if (iNextIfd != 0 && tTags == m_tIfdList[(int)IfdType.IFD0].m_tTags)
 			{
-				ReadIfd(ref tBuffer, iNextIfd + 6, ref m_tIfdList[4].m_tTags);
+				ReadIfd(ref tBuffer, iNextIfd + 6, ref m_tIfdList[(int)IfdType.IFD1].m_tTags);
 			}
 		}
 
@@ -873,7 +871,7 @@ namespace CaldaRa
 		{
 			for (int i = 0; i < m_tIfdList.Length; i++)
 			{
-				if ((object) m_tIfdList[i].m_tTags == (object) tTags)
+				if (m_tIfdList[i].m_tTags == tTags)
 				{
 					if (m_bIfdRead[i]) return false;
 					m_bIfdRead[i] = true;
