@@ -153,11 +153,11 @@ namespace CaldaRa
         {
             // Starting a process with a URL as the file name hands it to the shell, which opens it
             // in the registered browser; on Unix xdg-open does that.
-            System.Diagnostics.Process mellazo = new System.Diagnostics.Process();
-            mellazo.StartInfo.FileName = "http://www.vendor.example";
-            if (Environment.OSVersion.Platform == PlatformID.Unix) { mellazo.StartInfo.Arguments = mellazo.StartInfo.FileName; mellazo.StartInfo.FileName = "xdg-open"; }
-            mellazo.Start();
-            mellazo.Dispose();
+            System.Diagnostics.Process tProcess = new System.Diagnostics.Process();
+            tProcess.StartInfo.FileName = "http://www.vendor.example";
+            if (Environment.OSVersion.Platform == PlatformID.Unix) { tProcess.StartInfo.Arguments = tProcess.StartInfo.FileName; tProcess.StartInfo.FileName = "xdg-open"; }
+            tProcess.Start();
+            tProcess.Dispose();
         }
     }
 }

@@ -503,13 +503,13 @@ namespace CaldaRa
 			MD5CryptoServiceProvider tMd5Provider = new MD5CryptoServiceProvider();
 
 			rgbCalcHash = tMd5Provider.ComputeHash(tAsciiEncoder.GetBytes(tPassword));
-			foreach (byte rgbHash in rgbCalcHash) 
-				tHash += string.Format("{0,2:x2}", rgbHash);
+			foreach (byte bHash in rgbCalcHash) 
+				tHash += string.Format("{0,2:x2}", bHash);
 
 			rgbCalcHash = tMd5Provider.ComputeHash(tAsciiEncoder.GetBytes(tHash));
 			tHash = "";
-			foreach (byte rgbHash in rgbCalcHash) 
-				tHash += string.Format("{0,2:x2}", rgbHash);
+			foreach (byte bHash in rgbCalcHash) 
+				tHash += string.Format("{0,2:x2}", bHash);
 
 			return tHash;
 		}

@@ -153,8 +153,8 @@ namespace CaldaRa
         private void UploadPhotoThread()
         {
             System.Globalization.CultureInfo tCulture = new System.Globalization.CultureInfo("en-us");
-            UploadProgressDelegate UploadProgressCallback = new UploadProgressDelegate(UploadProgress);
-            UploadEndDelegate UploadAbortCallback = new UploadEndDelegate(UploadAbort);
+            UploadProgressDelegate tUploadProgressCallback = new UploadProgressDelegate(UploadProgress);
+            UploadEndDelegate tUploadAbortCallback = new UploadEndDelegate(UploadAbort);
 
             if (m_tCaption == "") m_tCaption = Path.GetFileName(m_tFileName);
 
@@ -209,14 +209,14 @@ namespace CaldaRa
                     bLoginOk = true;
                 }
             }
-            catch (Exception tHttpException)
+            catch (Exception tException)
             {
-                MessageBox.Show(tHttpException.Message, "mellazo GPS Photo");
+                MessageBox.Show(tException.Message, "mellazo GPS Photo");
             }
             tHttpWebRequest.Abort();
             if (!bLoginOk)
             {
-                UploadProgressBar.Invoke(UploadAbortCallback);
+                UploadProgressBar.Invoke(tUploadAbortCallback);
                 return;
             }
 
@@ -249,7 +249,7 @@ namespace CaldaRa
                 for (int i = 0; i < m_tFileInfo.Length; i += 1000)
                 {
                     tStream.Write(m_tDataBuffer, i, Math.Min(1000, (int)m_tFileInfo.Length - i));
-                    UploadProgressBar.Invoke(UploadProgressCallback, new object[] { (int)Math.Min(m_tFileInfo.Length, i + 1000) });
+                    UploadProgressBar.Invoke(tUploadProgressCallback, new object[] { (int)Math.Min(m_tFileInfo.Length, i + 1000) });
                 }
                 // Write the footer to the post message
                 tStream.Write(tFooterBytes, 0, tFooterBytes.Length);
@@ -279,16 +279,15 @@ namespace CaldaRa
                     MessageBox.Show(tMessage, "mellazo GPS Photo", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
                 }
             }
-            catch (ThreadAbortException tException)
+            catch (ThreadAbortException)
             {
-                string tMessage = tException.Message;
             }
             catch (Exception tException)
             {
                 if (!(tException.InnerException is ThreadAbortException)) MessageBox.Show(tException.Message, "mellazo GPS Photo");
             }
             tHttpWebRequest.Abort();
-            UploadProgressBar.Invoke(UploadAbortCallback);
+            UploadProgressBar.Invoke(tUploadAbortCallback);
         }
 
         private void UploadProgress(int iValue)
